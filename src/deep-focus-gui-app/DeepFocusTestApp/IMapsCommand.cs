@@ -1,0 +1,8 @@
+using System.Windows.Input;
+
+namespace Maps.Plugins.Interfaces
+{
+    public interface IMapsCommand : ICommand
+    {
+    }
+}
