@@ -2,20 +2,18 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-using DeepFocusTestApp;
 using Maps.Plugins.Interfaces;
 
 namespace Maps.Plugins.ViewModels
 {
-    public class MapsAsyncCommand : NoServiceCommand, IMapsAsyncCommand
+    public class MapsAsyncCommand : MapsCommand, IMapsAsyncCommand
     {
         #region Constructors
 
+        // there is no cancel button: the function gets CancellationToken.None
         public MapsAsyncCommand(Func<CancellationToken, Task> execute, string name, bool isAsynchronous)
+            : base(parameter => Start(execute(CancellationToken.None)), name, isAsynchronous)
         {
-            this.Name = name;
-            this.IsAsynchronous = isAsynchronous;
-            this.executeFunction = execute;
         }
 
         #endregion
@@ -23,19 +21,12 @@ namespace Maps.Plugins.ViewModels
         #region Execution
 
         // starts the task without waiting for it: it calls back to the UI thread's dispatcher
-        protected override void execute(object parameter)
+        static void Start(Task task)
         {
-            Task task = this.executeFunction(CancellationToken.None);
             if (task.Status == TaskStatus.Created)
                 task.Start();
         }
 
-        protected override bool canExecute()
-        {
-            return true;
-        }
-
-        readonly Func<CancellationToken, Task> executeFunction;
         #endregion
     }
 }
