@@ -327,7 +327,7 @@ namespace DeepFocusTestApp
 
                     if(Directory.GetFiles(SourceFolder).Length == 0)
                     {
-                        MessageBoxResult result = Application.Current.Dispatcher.Invoke(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             return MessageBox.Show($"source directory '{SourceFolder}' has no images. Please select one that does.");
                         });
@@ -358,7 +358,7 @@ namespace DeepFocusTestApp
                 }
                 catch (OperationCanceledException)
                 {
-                    MessageBoxResult result = Application.Current.Dispatcher.Invoke(() =>
+                    Application.Current.Dispatcher.Invoke(() =>
                     {
                         return MessageBox.Show($"Operation canceled.");
                     });
